@@ -1,0 +1,9 @@
+using NHapi.Base.Model;
+
+namespace IxviTra.Adapter.BizComponent.Base
+{
+    public interface IBizComponent
+    {
+        string DoProcess(IMessage m);
+    }
+}
