@@ -38,7 +38,7 @@ namespace NHapi.Base.Parser
         {
             var segments = message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(s => s.Split('|')).ToList();
-            // MSH-1 is the field separator itself, so MSH-9 is the ninth piece after the name
+            // MSH-1 is the field separator itself, so MSH-n is piece n-1 of the split (MSH-9 is piece 8)
             var type = segments.Count > 0 && segments[0][0] == "MSH" && segments[0].Length > 8
                 ? string.Join("^", segments[0][8].Split('^').Take(2)) : "";
             if (type != "OML^O21")
