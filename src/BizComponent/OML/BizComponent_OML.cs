@@ -171,16 +171,16 @@ namespace IxviTra.Adapter.BizComponent.OML
                             " ReceiveTime=@ReceiveTime, ReceiveUserId=@ReceiveUserId," +
                             "ReceiveUserName=@ReceiveUserName, ReceiveDepartNo=@ReceiveDepartNo, ReceiveDepartName=@ReceiveDepartName,ReceiveFlag=@ReceiveFlag " +
                             " WHERE BarCode=@BarCode";
-                        DbCommand dayCommand = SqlDataAccess.GetSqlStringCommand(ctx, sql);
+                        DbCommand dbCommandUpdateLabApply = SqlDataAccess.GetSqlStringCommand(ctx, sql);
 
-                        SqlDataAccess.AddInParameter(ctx, dayCommand, "ReceiveTime", System.Data.DbType.DateTime, labApply.ReceiveTime);
-                        SqlDataAccess.AddInParameter(ctx, dayCommand, "ReceiveUserId", System.Data.DbType.AnsiString, labApply.ReceiveUserId);
-                        SqlDataAccess.AddInParameter(ctx, dayCommand, "ReceiveUserName", System.Data.DbType.AnsiString, labApply.ReceiveUserName);
-                        SqlDataAccess.AddInParameter(ctx, dayCommand, "ReceiveDepartNo", System.Data.DbType.AnsiString, labApply.ReceiveDepartNo);
-                        SqlDataAccess.AddInParameter(ctx, dayCommand, "ReceiveDepartName", System.Data.DbType.AnsiString, labApply.ReceiveDepartName);
-                        SqlDataAccess.AddInParameter(ctx, dayCommand, "ReceiveFlag", System.Data.DbType.Int32, labApply.ReceiveFlag);
-                        SqlDataAccess.AddInParameter(ctx, dayCommand, "BarCode", System.Data.DbType.AnsiString, labApply.BarCode);
-                        sqlList.Add(dayCommand);
+                        SqlDataAccess.AddInParameter(ctx, dbCommandUpdateLabApply, "ReceiveTime", System.Data.DbType.DateTime, labApply.ReceiveTime);
+                        SqlDataAccess.AddInParameter(ctx, dbCommandUpdateLabApply, "ReceiveUserId", System.Data.DbType.AnsiString, labApply.ReceiveUserId);
+                        SqlDataAccess.AddInParameter(ctx, dbCommandUpdateLabApply, "ReceiveUserName", System.Data.DbType.AnsiString, labApply.ReceiveUserName);
+                        SqlDataAccess.AddInParameter(ctx, dbCommandUpdateLabApply, "ReceiveDepartNo", System.Data.DbType.AnsiString, labApply.ReceiveDepartNo);
+                        SqlDataAccess.AddInParameter(ctx, dbCommandUpdateLabApply, "ReceiveDepartName", System.Data.DbType.AnsiString, labApply.ReceiveDepartName);
+                        SqlDataAccess.AddInParameter(ctx, dbCommandUpdateLabApply, "ReceiveFlag", System.Data.DbType.Int32, labApply.ReceiveFlag);
+                        SqlDataAccess.AddInParameter(ctx, dbCommandUpdateLabApply, "BarCode", System.Data.DbType.AnsiString, labApply.BarCode);
+                        sqlList.Add(dbCommandUpdateLabApply);
 
 
                         sql = "UPDATE HealthCare.dbo.MedItem SET ExamStatus='57' WHERE ItemNo=@ItemNo";
@@ -408,7 +408,7 @@ namespace IxviTra.Adapter.BizComponent.OML
                         {
                             throw new ArgumentNullException("未找到申请单ID为:{0}数据", itemNo);
                         }
-                        IEnumerable<MedItemChargeEntity> list = DataFactory.GetMedItemCharegListByItemNo(ctx, itemNo);
+                        IEnumerable<MedItemChargeEntity> list = DataFactory.GetMedItemChargeListByItemNo(ctx, itemNo);
 
                         if (list.Count() <= 0)
                         {

@@ -185,7 +185,7 @@ namespace IxviTra.Adapter.BizComponent.OML
                 return "0";
         }
 
-        public static IEnumerable<MedItemChargeEntity> GetMedItemCharegListByItemNo(Database ctx, string itemNo)
+        public static IEnumerable<MedItemChargeEntity> GetMedItemChargeListByItemNo(Database ctx, string itemNo)
         {
             var query = "SELECT * FROM HealthCare.dbo.MedItemCharge WHERE ItemNo=@ItemNo";
             var  models = QueryByKey<MedItemChargeEntity>(ctx, query, "ItemNo", itemNo).Where(n=>string.IsNullOrWhiteSpace(n.ChargeNo) || n.ChargeNo.Equals("0"));
