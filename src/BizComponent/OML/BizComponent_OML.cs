@@ -19,34 +19,20 @@ namespace IxviTra.Adapter.BizComponent.OML
         {
             OML_O21 oml = m as OML_O21;
             ORL_O22 orl = new ORL_O22();
-            ORC orc = orl.RESPONSE.PATIENT.GetGENERAL_ORDER(0).GetORDER(0).ORC;
+            ORC orc = oml.GetORDER_GENERAL(0).GetORDER(0).ORC;
             string reMessage = string.Empty;
-            oml = m as OML_O21;
-            var iOrder = oml.GetORDER_GENERAL(0).ORDERRepetitionsUsed;
-            orc = oml.GetORDER_GENERAL(0).GetORDER(0).ORC;
             var obr = oml.GetORDER_GENERAL(0).GetORDER(0).OBSERVATION_REQUEST.OBR;
-            var obx = oml.GetORDER_GENERAL(0).GetORDER(0).OBSERVATION_REQUEST.GetOBSERVATION(0).OBX;
             var PatientClass = oml.PATIENT.PATIENT_VISIT.PV1.PatientClass.Value;     //就诊类别I,M,E
             var VisitNo = oml.PATIENT.PATIENT_VISIT.PV1.VisitNumber.ID.Value;  //就诊流水
-            var patNo = oml.PATIENT.PID.GetPatientIdentifierList(1).ID.Value;
 
-            var opId = orc.GetOrderingProvider(0).IDNumber.Value;
-            var opName = orc.GetOrderingProvider(0).GivenName.Value;
-
-            var collectionId = obr.GetTechnician(0).Name.IDNumber.Value;
-            var collectionName = obr.GetTechnician(0).Name.GivenName.Value;
-            var transcriptionId = obr.GetTranscriptionist(0).Name.IDNumber.Value;
             string items = orc.PlacerOrderNumber.UniversalID.Value;
             if(string.IsNullOrEmpty(items)){
                 throw new Exception("ItemNo不能为空");
             }
             var itemList = items.Split(';').Where(x => x.Length > 0);
-            var transcriptionName = obr.GetTranscriptionist(0).Name.GivenName.Value;
 
 
             var LISBarCode = orc.PlacerOrderNumber.EntityIdentifier.Value;
-            var applyNo = orc.PlacerOrderNumber.EntityIdentifier.Value;
-            var ClassCode = oml.PATIENT.PATIENT_VISIT.PV1.PatientClass.Value;
             orl.RESPONSE.PATIENT.GetGENERAL_ORDER(0).GetORDER(0).ORC.PlacerOrderNumber.EntityIdentifier.Value = orc.PlacerOrderNumber.EntityIdentifier.Value;
 
             VisitRecordEntity vr = DataFactory.GetVisitRecord(ctx, VisitNo);
@@ -58,9 +44,8 @@ namespace IxviTra.Adapter.BizComponent.OML
 
                     orc = oml.GetORDER_GENERAL(0).GetORDER(j).ORC;
                     obr = oml.GetORDER_GENERAL(0).GetORDER(j).OBSERVATION_REQUEST.OBR;
-                    foreach (var x in itemList)
+                    foreach (var itemNo in itemList)
                     {
-                        var itemNo = x;
                         EntityTemp t = DataFactory.GetDB(ctx, itemNo);
                         var labApply = t.LabApply;
                         var medItem = t.MedItem;
@@ -123,7 +108,7 @@ namespace IxviTra.Adapter.BizComponent.OML
 
                 using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew))
                 {
-                    sqlList.ToList().ForEach(o =>
+                    sqlList.ForEach(o =>
                     {
                         SqlDataAccess.ExecuteNonQuery(ctx, o);
                     });
@@ -140,9 +125,8 @@ namespace IxviTra.Adapter.BizComponent.OML
 
                     orc = oml.GetORDER_GENERAL(0).GetORDER(j).ORC;
                     obr = oml.GetORDER_GENERAL(0).GetORDER(j).OBSERVATION_REQUEST.OBR;
-                    foreach (var x in itemList)
+                    foreach (var itemNo in itemList)
                     {
-                        var itemNo = x;
 
                         EntityTemp t = DataFactory.GetDB(ctx, itemNo);
 
@@ -191,7 +175,7 @@ namespace IxviTra.Adapter.BizComponent.OML
                 }
                 using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew))
                 {
-                    sqlList.ToList().ForEach(o =>
+                    sqlList.ForEach(o =>
                     {
                         SqlDataAccess.ExecuteNonQuery(ctx, o);
                     });
@@ -207,9 +191,8 @@ namespace IxviTra.Adapter.BizComponent.OML
 
                     orc = oml.GetORDER_GENERAL(0).GetORDER(j).ORC;
                     obr = oml.GetORDER_GENERAL(0).GetORDER(j).OBSERVATION_REQUEST.OBR;
-                    foreach (var x in itemList)
+                    foreach (var itemNo in itemList)
                     {
-                        var itemNo = x;
                         EntityTemp t = DataFactory.GetDB(ctx, itemNo);
 
                         if (null == vr)
@@ -244,7 +227,7 @@ namespace IxviTra.Adapter.BizComponent.OML
                 }
                 using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew))
                 {
-                    sqlList.ToList().ForEach(o =>
+                    sqlList.ForEach(o =>
                     {
                         SqlDataAccess.ExecuteNonQuery(ctx, o);
                     });
@@ -261,9 +244,8 @@ namespace IxviTra.Adapter.BizComponent.OML
 
                     orc = oml.GetORDER_GENERAL(0).GetORDER(j).ORC;
                     obr = oml.GetORDER_GENERAL(0).GetORDER(j).OBSERVATION_REQUEST.OBR;
-                    foreach (var x in itemList)
+                    foreach (var itemNo in itemList)
                     {
-                        var itemNo = x;
                         EntityTemp t = DataFactory.GetDB(ctx, itemNo);
 
                         if (null == vr)
@@ -305,7 +287,7 @@ namespace IxviTra.Adapter.BizComponent.OML
                 }
                 using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew))
                 {
-                    sqlList.ToList().ForEach(o =>
+                    sqlList.ForEach(o =>
                     {
                         SqlDataAccess.ExecuteNonQuery(ctx, o);
                     });
@@ -325,9 +307,8 @@ namespace IxviTra.Adapter.BizComponent.OML
 
                     orc = oml.GetORDER_GENERAL(0).GetORDER(j).ORC;
                     obr = oml.GetORDER_GENERAL(0).GetORDER(j).OBSERVATION_REQUEST.OBR;
-                    foreach (var x in itemList)
+                    foreach (var itemNo in itemList)
                     {
-                        var itemNo = x;
                         EntityTemp t = DataFactory.GetDB(ctx, itemNo);
 
                         if (null == vr)
@@ -377,7 +358,7 @@ namespace IxviTra.Adapter.BizComponent.OML
                 }
                 using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew))
                 {
-                    sqlList.ToList().ForEach(o =>
+                    sqlList.ForEach(o =>
                     {
                         SqlDataAccess.ExecuteNonQuery(ctx, o);
                     });
@@ -394,9 +375,8 @@ namespace IxviTra.Adapter.BizComponent.OML
 
                     orc = oml.GetORDER_GENERAL(0).GetORDER(j).ORC;
                     obr = oml.GetORDER_GENERAL(0).GetORDER(j).OBSERVATION_REQUEST.OBR;
-                    foreach (var x in itemList)
+                    foreach (var itemNo in itemList)
                     {
-                        var itemNo = x;
 
                         EntityTemp t = DataFactory.GetDB(ctx, itemNo);
                         if (null == t)
@@ -479,7 +459,7 @@ namespace IxviTra.Adapter.BizComponent.OML
                 }
                 using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew))
                 {
-                    chargeList.ToList().ForEach(o =>
+                    chargeList.ForEach(o =>
                     {
                         DataFactory.SaveChargeData(ctx, o);
                     });
@@ -496,9 +476,8 @@ namespace IxviTra.Adapter.BizComponent.OML
 
                     orc = oml.GetORDER_GENERAL(0).GetORDER(j).ORC;
                     obr = oml.GetORDER_GENERAL(0).GetORDER(j).OBSERVATION_REQUEST.OBR;
-                    foreach (var x in itemList)
+                    foreach (var itemNo in itemList)
                     {
-                        var itemNo = x;
                         if (!string.IsNullOrWhiteSpace(itemNo))
                         {
                             EntityTemp t = DataFactory.GetDB(ctx, itemNo);
@@ -538,7 +517,7 @@ namespace IxviTra.Adapter.BizComponent.OML
                 }
                 using (var scope = new TransactionScope(TransactionScopeOption.RequiresNew))
                 {
-                    sqlList.ToList().ForEach(o =>
+                    sqlList.ForEach(o =>
                     {
                         SqlDataAccess.ExecuteNonQuery(ctx, o);
                     });

@@ -27,7 +27,7 @@ namespace IxviTra.Adapter.BizComponent.OML
 
         internal static DateTime GetNow(Database ctx)
         {
-            object dt = (DateTime)SqlDataAccess.ExecuteScalar(ctx, System.Data.CommandType.Text, "select GETDATE()");
+            object dt = SqlDataAccess.ExecuteScalar(ctx, System.Data.CommandType.Text, "select GETDATE()");
             if (dt != null)
                 return Convert.ToDateTime(dt.ToString());
             else
